@@ -82,7 +82,7 @@ namespace LanviRix
                     {
                         if ((tagType == (byte)ASN1TYPE.SEQUENCE) || (tagType == (byte)ASN1TYPE.SET) ||
                             (tagType == (byte)ASN1CONTEXT.SEQUENCE) || (tagType == (byte)ASN1CONTEXT.SET) ||
-                            (tagClass == (byte)ASN1CLASS.CONTEXT))
+                            (tagClass == (byte)ASN1Class.ContextSpecific))
                         {
                             encounterNumber = encounterNumber - encounterCount;
 
@@ -170,7 +170,7 @@ namespace LanviRix
                 if ((rawData == null) || (rawDataSz == 0))
                     throw new ASN1DERException(ASN1ReturnCode.INVALID_ARG);
 
-                ASN1ProcessTagToString(rawData, rawDataSz, ref position, 0, ref asn1String);
+                ret = ASN1ProcessTagToString(rawData, rawDataSz, ref position, 0, ref asn1String);
                 outString = asn1String;
             }
             catch (Exception ex)
@@ -270,7 +270,7 @@ namespace LanviRix
                 
                 PeekASN1TagType(rawData, offset, out tagClass, out tagType);
 
-                if (tagClass == (byte)ASN1CLASS.CONTEXT)
+                if (tagClass == (byte)ASN1Class.ContextSpecific)
                 {
                     int taglength = 0;
                     int loopcntr = 0;
@@ -357,7 +357,7 @@ namespace LanviRix
                             break;
 
                         case (byte)ASN1TYPE.IA5String:
-                            ASN1DecodeIA5String(rawData, rawDataSz, ref offset, depth, ref retString);
+                            ret = ASN1DecodeIA5String(rawData, rawDataSz, ref offset, depth, ref retString);
                             break;
 
                         case (byte)ASN1TYPE.UTCTime:
