@@ -23,7 +23,7 @@ namespace HSUtils
                 return null;
             }
 
-            StringValueAttribute attribute = (StringValueAttribute)field.GetCustomAttribute(typeof(StringValueAttribute), false);
+            StringValueAttribute attribute = field.GetCustomAttribute<StringValueAttribute>(false);
 
             return attribute?.Value;
         }
