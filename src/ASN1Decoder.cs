@@ -82,7 +82,7 @@ namespace LanviRix
                     {
                         if ((tagType == (byte)ASN1TYPE.SEQUENCE) || (tagType == (byte)ASN1TYPE.SET) ||
                             (tagType == (byte)ASN1CONTEXT.SEQUENCE) || (tagType == (byte)ASN1CONTEXT.SET) ||
-                            (tagClass == (byte)ASN1Class.ContextSpecific))
+                            ((tagClass == (byte)ASN1Class.ContextSpecific) && ((rawData[left] & 0x20) == 0x20)))
                         {
                             encounterNumber = encounterNumber - encounterCount;
 
@@ -251,7 +251,7 @@ namespace LanviRix
 
             try
             {
-                byte length = 0;
+                int length = 0;
                 string retString = "";
                 string strDepth = "";
                 byte tagType = 0;
@@ -277,6 +277,7 @@ namespace LanviRix
                     int right = 0;
                     int tagValue = (0x20 | 0x40 | 0x80);
                     int tagclass = (rawData[offset] & ~(tagValue));
+                    bool constructed = ((rawData[offset] & 0x20) == 0x20);
 
                     ret = ASN1DecodeLength(rawData, rawDataSz, ref offset, ref taglength);
                     if (ret != ASN1ReturnCode.SUCCESS)
@@ -289,16 +290,22 @@ namespace LanviRix
 
                     retString += strDepth + "[" + tagclass.ToString() + "] {\n";
 
-                    while (loopcntr < taglength)
+                    while (constructed && (loopcntr < taglength))
                     {
                         right = offset;
 
                         ASN1ReturnCode childRet = ASN1ProcessTagToString(rawData, rawDataSz, ref offset, depth + 1, ref retString);
 
-                        if (offset == right)
+                        if ((childRet != ASN1ReturnCode.SUCCESS) || (offset == right))
                             throw new ASN1DERException("ASN1ProcessTagToString failed", childRet);
 
                         loopcntr += offset - right;
+                    }
+
+                    if (!constructed)
+                    {
+                        retString += strDepth + "\t" + String.Concat(rawData.Skip(offset).Take(taglength).Select(b => b.ToString("X2"))) + "\n";
+                        offset += taglength;
                     }
 
                     retString += strDepth + "}\n";
@@ -367,8 +374,8 @@ namespace LanviRix
                         default:
                             //don't break out processing on unknown tag
                             byte tag = rawData[offset];
-                            length = rawData[++offset];
-                            offset = offset +  1 + length;
+                            ret = ASN1DecodeLength(rawData, rawDataSz, ref offset, ref length);
+                            offset = offset + length;
                             break;
                     }
                 }
@@ -518,7 +525,7 @@ namespace LanviRix
 
                     ASN1ReturnCode childRet = ASN1ProcessTagToString(rawData, rawDataSz, ref offset, depth + 1, ref retString);
 
-                    if (offset == right)
+                    if ((childRet != ASN1ReturnCode.SUCCESS) || (offset == right))
                         throw new ASN1DERException("ASN1ProcessTagToString failed", childRet);
 
                     loopcntr += offset - right;
@@ -1075,7 +1082,7 @@ namespace LanviRix
 
                     ASN1ReturnCode childRet = ASN1ProcessTagToString(rawData, rawDataSz, ref offset, depth + 1, ref retString);
 
-                    if (offset == left)
+                    if ((childRet != ASN1ReturnCode.SUCCESS) || (offset == left))
                         throw new ASN1DERException("ASN1ProcessTagToString failed", childRet);
 
                     loopcntr += offset - left;

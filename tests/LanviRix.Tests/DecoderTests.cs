@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace LanviRix.Tests
@@ -17,6 +18,9 @@ namespace LanviRix.Tests
             0x00, 0x69, 0x13, 0x02, 0x41, 0x42, 0x14, 0x02, 0x43, 0x44, 0x16, 0x02, 0x45, 0x46, 0x17, 0x0D,
             0x32, 0x35, 0x30, 0x31, 0x30, 0x32, 0x30, 0x33, 0x30, 0x34, 0x30, 0x35, 0x5A,
         };
+
+        // SEQUENCE { [0] IMPLICIT primitive holding 02 01 07, INTEGER 5 }
+        private static readonly byte[] PrimitiveContextTag = { 0x30, 0x08, 0x80, 0x03, 0x02, 0x01, 0x07, 0x02, 0x01, 0x05 };
 
         private static ASN1ReturnCode Find(byte[] data, ASN1TYPE type, byte[] value, bool walk, int n, out byte[] tlv, out int position)
         {
@@ -63,6 +67,27 @@ namespace LanviRix.Tests
             Assert.Equal(ASN1ReturnCode.INVALID_LEN, ASN1Decoder.ConvertASN1ToStringDump(new byte[] { 0x30, 0x05, 0x02 }, 3, ref dump));
             Assert.Equal(string.Empty, dump);
             Assert.Equal(ASN1ReturnCode.INVALID_LEN, ASN1Decoder.ConvertASN1ToStringDump(new byte[] { 0x16, 0x05, 0x41 }, 3, ref dump));
+
+            // A child whose length runs past its parent fails the SEQUENCE, SET and [0] around it
+            foreach (byte parent in new byte[] { 0x30, 0x31, 0xA0 })
+            {
+                Assert.Equal(ASN1ReturnCode.INVALID_LEN, ASN1Decoder.ConvertASN1ToStringDump(new byte[] { parent, 0x04, 0x02, 0x05, 0x01, 0x02 }, 6, ref dump));
+                Assert.Equal(string.Empty, dump);
+            }
+        }
+
+        [Fact]
+        public void ConvertASN1ToStringDump_SkipsUnknownTagsAndShowsPrimitiveContextTags()
+        {
+            string dump = null;
+            // SEQUENCE { GeneralizedTime of 200 bytes, whose length takes the long form, INTEGER 5 }
+            byte[] unknown = new byte[] { 0x30, 0x81, 0xCE, 0x18, 0x81, 0xC8 }.Concat(Enumerable.Repeat((byte)0x41, 200)).Concat(new byte[] { 0x02, 0x01, 0x05 }).ToArray();
+
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Decoder.ConvertASN1ToStringDump(unknown, unknown.Length, ref dump));
+            Assert.Equal("SEQUENCE {\n\tINTEGER 0x05 (5 decimal)\n}\n", dump);
+
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Decoder.ConvertASN1ToStringDump(PrimitiveContextTag, PrimitiveContextTag.Length, ref dump));
+            Assert.Equal("SEQUENCE {\n\t[0] {\n\t\t020107\n\t}\n\tINTEGER 0x05 (5 decimal)\n}\n", dump);
         }
 
         [Fact]
@@ -88,6 +113,14 @@ namespace LanviRix.Tests
             Assert.Equal(ASN1ReturnCode.SUCCESS, Find(Nested, ASN1TYPE.PrintableString, null, true, 1, out tlv, out position));
             Assert.Equal(new byte[] { 0x13, 0x02, 0x41, 0x42 }, tlv);
             Assert.Equal(66, position);
+        }
+
+        [Fact]
+        public void FindTLV_DoesNotWalkIntoPrimitiveContextTags()
+        {
+            Assert.Equal(ASN1ReturnCode.SUCCESS, Find(PrimitiveContextTag, ASN1TYPE.INTEGER, null, true, 1, out byte[] tlv, out int position));
+            Assert.Equal(new byte[] { 0x02, 0x01, 0x05 }, tlv);
+            Assert.Equal(7, position);
         }
 
         [Fact]

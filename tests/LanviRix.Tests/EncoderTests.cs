@@ -53,6 +53,33 @@ namespace LanviRix.Tests
         }
 
         [Fact]
+        public void CreateTLVEntries_PadPositiveIntegersWithTheHighBitSet()
+        {
+            byte[] tlv = null;
+            int tlvSz = 0;
+
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Encoder.CreateDERTLVEntry(ASN1TYPE.INTEGER, 1, new byte[] { 0x80 }, ref tlv, ref tlvSz));
+            Assert.Equal(new byte[] { 0x02, 0x02, 0x00, 0x80 }, tlv);
+            Assert.Equal(4, tlvSz);
+
+            byte[] integer = Bytes(127, 0x89);
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Encoder.CreateDERTLVEntry(ASN1TYPE.INTEGER, 127, integer, ref tlv, ref tlvSz));
+            Assert.Equal(new byte[] { 0x02, 0x81, 0x80, 0x00 }.Concat(integer).ToArray(), tlv);
+
+            integer = Bytes(255, 0x89);
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Encoder.CreateDERTLVEntry(ASN1TYPE.INTEGER, 255, integer, ref tlv, ref tlvSz));
+            Assert.Equal(new byte[] { 0x02, 0x82, 0x01, 0x00, 0x00 }.Concat(integer).ToArray(), tlv);
+            Assert.Equal(260, tlvSz);
+
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Encoder.CreateTLVEntry(0x02, 1, new byte[] { 0x80 }, ref tlv, ref tlvSz));
+            Assert.Equal(new byte[] { 0x02, 0x02, 0x00, 0x80 }, tlv);
+
+            Assert.Equal(ASN1ReturnCode.SUCCESS, ASN1Encoder.CreateTLVEntry(0x02, 255, integer, ref tlv, ref tlvSz));
+            Assert.Equal(new byte[] { 0x02, 0x82, 0x01, 0x00, 0x00 }.Concat(integer).ToArray(), tlv);
+            Assert.Equal(260, tlvSz);
+        }
+
+        [Fact]
         public void CreateDERTLVEntry_RejectsMissingValueOrLength()
         {
             byte[] tlv = new byte[1];

@@ -193,26 +193,22 @@ namespace LanviRix
                     }
                 }
 
+                // A short INTEGER whose first byte has the high bit set takes a leading zero byte
+                if ((ASN1TYPE.INTEGER == type) && (len <= 127) && ((value[0] & 0x80) == 0x80))
+                {
+                    value = new byte[] { 0x00 }.Concat(value.Take(len)).ToArray();
+                    ++len;
+                }
+
                 // Length Encding rules
                 // If the Length Value Component exceeds 127 exceeds then the lengthh is encoded as follows,
                 // First byte set to a bitwise OR op on the length of the length with 128 (0x80)
                 if (len > 127)
                 {
-                    int L = 1;
-                    int temp = len;
                     bool bPaddingRequired = false;
 
                     byte paddingByte = 0x00;
                     byte firstByteOfLength = 0x00;
-
-                    // Get the length of the length
-                    while ((temp >>= 8) != 0)
-                    {
-                        L++;
-                    }
-
-                    // Get the value for first byte of length. 0x80 ORed with length of the length.
-                    firstByteOfLength = (byte)(0x80 | (byte)L);                    
 
                     // Check to see if we need to add exrta byte
                     if (ASN1TYPE.INTEGER == type)
@@ -223,6 +219,18 @@ namespace LanviRix
                             ++len;
                         }
                     }
+
+                    int L = 1;
+                    int temp = len;
+
+                    // Get the length of the length
+                    while ((temp >>= 8) != 0)
+                    {
+                        L++;
+                    }
+
+                    // Get the value for first byte of length. 0x80 ORed with length of the length.
+                    firstByteOfLength = (byte)(0x80 | (byte)L);                    
 
                     // Allocate memory for DER TLV Entry
                     tempSz += L + len + 2;
@@ -371,26 +379,22 @@ namespace LanviRix
 
             try
             {
+                // A short INTEGER whose first byte has the high bit set takes a leading zero byte
+                if ((0x02 == type) && (len > 0) && (len <= 127) && (value != null) && ((value[0] & 0x80) == 0x80))
+                {
+                    value = new byte[] { 0x00 }.Concat(value.Take(len)).ToArray();
+                    ++len;
+                }
+
                 // Length Encding rules
                 // If the Length Value Component exceeds 127 exceeds then the lengthh is encoded as follows,
                 // First byte set to a bitwise OR op on the length of the length with 128 (0x80)
                 if (len > 127 && value != null)
                 {
-                    int L = 1;
-                    int temp = len;
                     bool bPaddingRequired = false;
 
                     byte paddingByte = 0x00;
                     byte firstByteOfLength = 0x00;
-
-                    // Get the length of the length
-                    while ((temp >>= 8) != 0)
-                    {
-                        L++;
-                    }
-
-                    // Get the value for first byte of length. 0x80 ORed with length of the length.
-                    firstByteOfLength = (byte)(0x80 | (byte)L);
 
                     // Check to see if we need to add exrta byte
                     if (0x02 == type)
@@ -401,6 +405,18 @@ namespace LanviRix
                             ++len;
                         }
                     }
+
+                    int L = 1;
+                    int temp = len;
+
+                    // Get the length of the length
+                    while ((temp >>= 8) != 0)
+                    {
+                        L++;
+                    }
+
+                    // Get the value for first byte of length. 0x80 ORed with length of the length.
+                    firstByteOfLength = (byte)(0x80 | (byte)L);
 
                     // Allocate memory for DER TLV Entry
                     tempSz += L + len + 2;
