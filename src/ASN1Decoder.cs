@@ -215,7 +215,7 @@ namespace LanviRix
                             ASN1ReturnCode.INDEX_OUT_OF_RANGE);
 
                 tagClass = (byte)(rawData[offset] >> 6);
-                tagType = (byte)(rawData[offset] & 0x1F);
+                tagType = (byte)(rawData[offset] & typeMask);
 
                 ret = true;
             }
@@ -275,8 +275,6 @@ namespace LanviRix
                     int taglength = 0;
                     int loopcntr = 0;
                     int right = 0;
-                    int tagValue = (0x20 | 0x40 | 0x80);
-                    int tagclass = (rawData[offset] & ~(tagValue));
                     bool constructed = ((rawData[offset] & 0x20) == 0x20);
 
                     ret = ASN1DecodeLength(rawData, rawDataSz, ref offset, ref taglength);
@@ -288,7 +286,7 @@ namespace LanviRix
                         strDepth += "\t";
                     }
 
-                    retString += strDepth + "[" + tagclass.ToString() + "] {\n";
+                    retString += strDepth + "[" + tagType.ToString() + "] {\n";
 
                     while (constructed && (loopcntr < taglength))
                     {
@@ -373,7 +371,6 @@ namespace LanviRix
 
                         default:
                             //don't break out processing on unknown tag
-                            byte tag = rawData[offset];
                             ret = ASN1DecodeLength(rawData, rawDataSz, ref offset, ref length);
                             offset = offset + length;
                             break;
@@ -724,7 +721,7 @@ namespace LanviRix
 
                 offset += 1;
 
-                StringBuilder displaybytes = new StringBuilder((int)((length - 1) * 2));
+                StringBuilder displaybytes = new StringBuilder((length - 1) * 2);
 
                 displaybytes.Append("\t");
 
@@ -809,7 +806,7 @@ namespace LanviRix
 
                 retString += tagString + GetTagTypeString(tagType) + " ";
 
-                StringBuilder displaybytes = new StringBuilder( (int)(length * 2));
+                StringBuilder displaybytes = new StringBuilder(length * 2);
 
                 displaybytes.Append("\t");
 
@@ -936,8 +933,8 @@ namespace LanviRix
                 int processed = 0;
                 int right = 0;
                 byte tagType = 0;
-                byte output1 = 0;
-                byte output2 = 0;
+                byte secondComponent = 0;
+                byte firstComponent = 0;
 
                 if ((rawData == null) || (rawDataSz == 0))
                     throw new ASN1DERException(ASN1ReturnCode.INVALID_ARG);
@@ -963,13 +960,13 @@ namespace LanviRix
 
                 retString += tagString + GetTagTypeString(tagType);
 
-                output2 = (byte)((rawData[offset] / 40));
-                output1 = (byte)((rawData[offset] % 40));
+                firstComponent = (byte)((rawData[offset] / 40));
+                secondComponent = (byte)((rawData[offset] % 40));
                 offset += 1;
 
                 retString += " ";
 
-                oid = output2.ToString() + "." + output1.ToString();
+                oid = firstComponent.ToString() + "." + secondComponent.ToString();
 
                 right = offset;
 
@@ -1579,7 +1576,7 @@ namespace LanviRix
 
                     for(var i = 0; i != (total-1); i++)
                     {
-                        length = ((int)length << 8) | rawData[offset];
+                        length = (length << 8) | rawData[offset];
                         offset += 1;
                     }
                 }
@@ -1703,7 +1700,7 @@ namespace LanviRix
             {
                 Console.WriteLine("Encoding : Encoded");
             }
-            else if((tag & 0x00) == 0x00)
+            else
             {
                 Console.WriteLine("Encoding : Primitive");
             }
