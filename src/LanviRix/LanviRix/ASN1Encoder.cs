@@ -230,7 +230,7 @@ namespace LanviRix
                     }
 
                     // Get the value for first byte of length. 0x80 ORed with length of the length.
-                    firstByteOfLength = (byte)(0x80 | (byte)L);                    
+                    firstByteOfLength = (byte)(0x80 | L);                    
 
                     // Allocate memory for DER TLV Entry
                     tempSz += L + len + 2;
@@ -247,11 +247,11 @@ namespace LanviRix
                         ++retDataSz;
 
                         // Add length value bytes
-                        var temp2 = (L - 1) * 8;
-                        while (temp2 >= 0)
+                        var shift = (L - 1) * 8;
+                        while (shift >= 0)
                         {
-                            retData[retDataSz] = ((byte)(len >> temp2));
-                            temp2 -= 8;
+                            retData[retDataSz] = ((byte)(len >> shift));
+                            shift -= 8;
                             ++retDataSz;
                         }
 
@@ -380,7 +380,7 @@ namespace LanviRix
             try
             {
                 // A short INTEGER whose first byte has the high bit set takes a leading zero byte
-                if ((0x02 == type) && (len > 0) && (len <= 127) && (value != null) && ((value[0] & 0x80) == 0x80))
+                if (((byte)ASN1TYPE.INTEGER == type) && (len > 0) && (len <= 127) && (value != null) && ((value[0] & 0x80) == 0x80))
                 {
                     value = new byte[] { 0x00 }.Concat(value.Take(len)).ToArray();
                     ++len;
@@ -397,7 +397,7 @@ namespace LanviRix
                     byte firstByteOfLength = 0x00;
 
                     // Check to see if we need to add exrta byte
-                    if (0x02 == type)
+                    if ((byte)ASN1TYPE.INTEGER == type)
                     {
                         if ((value[0] & 0x80) == 0x80)
                         {
@@ -416,7 +416,7 @@ namespace LanviRix
                     }
 
                     // Get the value for first byte of length. 0x80 ORed with length of the length.
-                    firstByteOfLength = (byte)(0x80 | (byte)L);
+                    firstByteOfLength = (byte)(0x80 | L);
 
                     // Allocate memory for DER TLV Entry
                     tempSz += L + len + 2;
@@ -433,11 +433,11 @@ namespace LanviRix
                         ++retDataSz;
 
                         // Add length value bytes
-                        var temp2 = (L - 1) * 8;
-                        while (temp2 >= 0)
+                        var shift = (L - 1) * 8;
+                        while (shift >= 0)
                         {
-                            retData[retDataSz] = ((byte)(len >> temp2));
-                            temp2 -= 8;
+                            retData[retDataSz] = ((byte)(len >> shift));
+                            shift -= 8;
                             ++retDataSz;
                         }
 
@@ -485,7 +485,7 @@ namespace LanviRix
                     if (null != retData)
                     {
                         // Add Type to TLV
-                        Array.Copy(new byte[] { (byte)type }, 0, retData, 0, 1);
+                        Array.Copy(new byte[] { type }, 0, retData, 0, 1);
                         ++retDataSz;
 
                         // Add Length to TLV
@@ -566,7 +566,7 @@ namespace LanviRix
         /// <returns>ASN1ReturnCode</returns>
         public static ASN1ReturnCode AddDERTLVToSequence(byte[] tlv, int tlvSz, ref byte[] sequence, ref int sequenceSz)
         {
-            return AddDERTLVToObject(0x30, tlv, tlvSz, ref sequence, ref sequenceSz);
+            return AddDERTLVToObject((byte)ASN1CONTEXT.SEQUENCE, tlv, tlvSz, ref sequence, ref sequenceSz);
         }
 
         /// <summary>
@@ -600,7 +600,7 @@ namespace LanviRix
         /// <returns>ASN1ReturnCode</returns>
         public static ASN1ReturnCode AddDERTLVToSet(byte[] tlv, int tlvSz, ref byte[] set, ref int setSz)
         {
-            return AddDERTLVToObject(0x31, tlv, tlvSz, ref set, ref setSz);
+            return AddDERTLVToObject((byte)ASN1CONTEXT.SET, tlv, tlvSz, ref set, ref setSz);
         }
 
         /// <summary>
@@ -654,7 +654,7 @@ namespace LanviRix
                         }
 
                         // Get the value for first byte of length. 0x80 ORed with length of the length.
-                        firstByteOfLength = (byte)(0x80 | (byte)L);
+                        firstByteOfLength = (byte)(0x80 | L);
 
                         totalTlvSz += L + tlvSz + 2;
                         retObj = new byte[totalTlvSz];
@@ -670,11 +670,11 @@ namespace LanviRix
                             objOffsetPtr++;
 
                             // Add length value bytes
-                            var temp2 = (L - 1) * 8;
-                            while (temp2 >= 0)
+                            var shift = (L - 1) * 8;
+                            while (shift >= 0)
                             {
-                                retObj[objOffsetPtr] = ((byte)(tlvSz >> temp2));
-                                temp2 -= 8;
+                                retObj[objOffsetPtr] = ((byte)(tlvSz >> shift));
+                                shift -= 8;
                                 objOffsetPtr++;
                             }
 
@@ -867,7 +867,7 @@ namespace LanviRix
                         }
 
                         // Get the value for first byte of length. 0x80 ORed with length of the length.
-                        firstByteOfLength = (byte)(0x80 | (byte)L);
+                        firstByteOfLength = (byte)(0x80 | L);
 
                         totalTlvSz += L + totalAddedTlvSz + 2;
                         OBJ = new byte[totalTlvSz];
@@ -883,11 +883,11 @@ namespace LanviRix
                             objOffsetPtr++;
 
                             // Add length value bytes
-                            var temp2 = (L - 1) * 8;
-                            while (temp2 >= 0)
+                            var shift = (L - 1) * 8;
+                            while (shift >= 0)
                             {
-                                OBJ[objOffsetPtr] = ((byte)(totalAddedTlvSz >> temp2));
-                                temp2 -= 8;
+                                OBJ[objOffsetPtr] = ((byte)(totalAddedTlvSz >> shift));
+                                shift -= 8;
                                 objOffsetPtr++;
                             }
 
