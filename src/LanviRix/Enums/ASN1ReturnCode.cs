@@ -83,7 +83,7 @@ namespace LanviRix
         INVALID_TLVSZ = 0x0000000C,
 
         /// <summary>
-        /// The index given is larger than the containment of the requested theorgistic
+        /// The index given is larger than the containment of the requested content
         /// </summary>
         [StringValue("Index is out of range. The supplied index to the content is outside of the size of said contents containment")]
         INDEX_OUT_OF_RANGE = 0x0000000D,

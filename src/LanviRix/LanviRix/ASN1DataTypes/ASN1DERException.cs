@@ -39,7 +39,7 @@ namespace LanviRix
                     value = (ASN1ReturnCode)(uint)Math.Abs((int)value);
                 }
 
-                if ((uint)value <= 13u)
+                if (value <= ASN1ReturnCode.INDEX_OUT_OF_RANGE)
                 {
                     message += "ASN.1 Error Code: (0x" + ((int)value).ToString("X8") + ") " + value.ToStringValue() + ".";
                 }
